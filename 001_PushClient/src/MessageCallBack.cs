@@ -1,0 +1,7 @@
+namespace Push.Client
+{
+	/// <summary>
+	/// Called with each resolved message.
+	/// </summary>
+	public delegate void MessageCallBack(MessageBase message);
+}
