@@ -47,7 +47,7 @@ namespace Push.Director
                         return;
                     }
                     // Success on subscription.
-                    else if (reply.ReturnCode == ReturnCode.NoError)
+                    else if (reply.ReturnCode == ReturnCode.Success)
                     {
                         MarketInfoSubscriptionEventArgs receivedArgs = new MarketInfoSubscriptionEventArgs();
                         receivedArgs.SubscriptionId = reply.SubscriptionId;
@@ -87,7 +87,7 @@ namespace Push.Director
 
                     // Any successful Unsubscribe reply raises MarketInfoUnsubscribed, whichever
                     // subscription it was for; the subscription id is not checked.
-                    if (reply.ReturnCode == ReturnCode.NoError)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         if (MarketInfoUnsubscribed != null)
                         {

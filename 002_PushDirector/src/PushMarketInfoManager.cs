@@ -88,7 +88,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         // It's ok, and might contain inactive markets
                         this.SubscriptionId = reply.SubscriptionId;
@@ -130,7 +130,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         log.Info(signOn + ": Unsubscribe ok");
                         // Clearing the id means the property reads null once unsubscribed.

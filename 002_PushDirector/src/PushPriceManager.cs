@@ -83,7 +83,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         log.InfoFormat("{0}: SetRefreshPeriod (ms) -> {1}", signOn, reply.RefreshPeriodMS);
                     }
@@ -110,7 +110,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         // It's ok, and might contain inactive markets
                         SubscriptionId = reply.SubscriptionId;
@@ -147,7 +147,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         log.Info(signOn + ": Unsubscribe ok");
                         this.SubscriptionId = null;

@@ -32,7 +32,7 @@ namespace Push.Director
                 else
                 {
                     // A non-OK return code clears SessionEstablished. onStart runs in either case.
-                    SessionEstablished = reply.ReturnCode == ReturnCode.OK;
+                    SessionEstablished = reply.ReturnCode == ReturnCode.Success;
                     if (SessionEstablished)
                     {
                         log.Info(signOn + ": SetAnonymousSessionContext ok");
@@ -63,7 +63,7 @@ namespace Push.Director
                 }
                 else
                 {
-                    SessionEstablished = reply.ReturnCode == ReturnCode.OK;
+                    SessionEstablished = reply.ReturnCode == ReturnCode.Success;
                     if (SessionEstablished)
                     {
                         log.Info(signOn + ": LogonPunter ok");
@@ -93,7 +93,7 @@ namespace Push.Director
                 {
                     // The session is treated as ended even if logoff failed.
                     SessionEstablished = false;
-                    if (reply.ReturnCode == ReturnCode.OK)
+                    if (reply.ReturnCode == ReturnCode.Success)
                     {
                         log.Info(signOn + ": LogoffPunter ok");
                     }
