@@ -118,7 +118,7 @@ namespace PushTechnology.DiffusionExternalClient
         }
 
         /// <summary>
-        /// Closes the connection; the reader thread then reports ServerDisconnected.
+        /// Closes the connection and reports ServerDisconnected before it returns.
         /// </summary>
         public void Close()
         {
@@ -126,9 +126,9 @@ namespace PushTechnology.DiffusionExternalClient
             var current = tcpClient;
             if (current != null)
             {
-                current.Client.Shutdown(SocketShutdown.Both);
                 current.Close();
             }
+            ReportDisconnected(false);
         }
 
         private void ReadLoop(TcpClient owner, BinaryReader reader)
@@ -160,9 +160,26 @@ namespace PushTechnology.DiffusionExternalClient
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is SocketException)
             {
             }
-            connected = false;
             owner.Dispose();
-            var byServer = !closing;
+            if (!closing)
+            {
+                ReportDisconnected(true);
+            }
+        }
+
+        /// <summary>
+        /// Only the first report after a connect reaches the listeners.
+        /// </summary>
+        private void ReportDisconnected(bool byServer)
+        {
+            lock (sync)
+            {
+                if (!connected)
+                {
+                    return;
+                }
+                connected = false;
+            }
             Notify(l => l.ServerDisconnected(this, new ServerClosedEventArgs(new ConnectionState(false, byServer))));
             ConnectionServiceStopped?.Invoke(this, EventArgs.Empty);
         }
