@@ -89,6 +89,14 @@ namespace Push.Director
                                    });
         }
 
+        public void LogoffPunter()
+        {
+            client.SendMessage(new LogoffPunter
+                                   {
+                                       BrokerId = BrokerId
+                                   });
+        }
+
         /// <summary>
         /// The default volume filter is 1.0. The back and lay depths set how many price levels are
         /// sent for each side.
