@@ -30,8 +30,7 @@ namespace Push.Director
         /// </summary>
         private DateTime lastPingedAt = DateTime.UtcNow;
         /// <summary>
-        /// The reply handler sets this. TimerElapsed sends only its Milliseconds component, which
-        /// is 0 to 999, not the total duration.
+        /// The reply handler sets this; TimerElapsed sends it with the next ping.
         /// </summary>
         private TimeSpan lastPingRoundTrip = TimeSpan.MinValue;
 
@@ -71,20 +70,25 @@ namespace Push.Director
                     // used to assess network perspective of round-trip time
                     lastPingRoundTrip = DateTime.UtcNow.Subtract(lastPingedAt);
 
+                    bool logViaLog4Net = true;
                     if (db != null)
                     {
                         try
                         {
                             db.ExecuteScript(String.Format(sqlAddPing, sqlEscape(signOn), sqlEscape(pushController.ClientId), lastPingRoundTrip.TotalMilliseconds, reply.MessagesInQueue));
+                            logViaLog4Net = false;
                         }
                         catch (Exception ex)
                         {
                             db = null;
                             log.Error("PingManager stopped writing to the database", ex);
-                            // The ping figures are written to the log only on the failing call.
-                            // After that, and when there is no database, they are not recorded.
-                            log.InfoFormat("{0}: Ping roundtrip={1}ms, queue length={2}", signOn, lastPingRoundTrip.TotalMilliseconds, reply.MessagesInQueue);
                         }
+                    }
+
+                    // The ping figures go to the log whenever they do not go to the database.
+                    if (logViaLog4Net)
+                    {
+                        log.InfoFormat("{0}: Ping roundtrip={1}ms, queue length={2}", signOn, lastPingRoundTrip.TotalMilliseconds, reply.MessagesInQueue);
                     }
                 }
             });
@@ -110,7 +114,7 @@ namespace Push.Director
             lastPingedAt = DateTime.UtcNow;
 
             // Send a Ping message
-            pushController.PingServer(this.lastPingedAt, this.lastPingRoundTrip.Milliseconds); 
+            pushController.PingServer(this.lastPingedAt, (long)this.lastPingRoundTrip.TotalMilliseconds); 
         } 
 
         // Handling the disposing of this resource

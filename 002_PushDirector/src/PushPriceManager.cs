@@ -29,8 +29,8 @@ namespace Push.Director
         private readonly Action notifyClientAction;
         private DateTime? previousMessageReceivedOn = null;
         /// <summary>
-        /// This is the sum of the gaps between consecutive price messages. Dividing it by
-        /// NumberOfMessages gives Mtbm.
+        /// This is the sum of the gaps between consecutive price messages. Dividing it by the
+        /// number of gaps, NumberOfMessages - 1, gives Mtbm.
         /// </summary>
         private double totalTimeInMs = 0;
         /// <summary>
@@ -58,8 +58,8 @@ namespace Push.Director
         public int PricesOfLastMinute { get; private set; }
         /// <summary>
         /// This is the mean time between messages, in milliseconds. The first message adds no
-        /// interval but still counts in the divisor. For example, messages at 0, 100 and 300 ms
-        /// give 300/3 = 100.
+        /// interval, so N messages have N - 1 gaps. For example, messages at 0, 100 and 300 ms
+        /// give 300/2 = 150.
         /// </summary>
         public double Mtbm { get; private set; }
 
@@ -194,7 +194,7 @@ namespace Push.Director
                     else
                     {
                         this.totalTimeInMs += now.Subtract(previousMessageReceivedOn.Value).TotalMilliseconds;
-                        this.Mtbm = this.totalTimeInMs / this.NumberOfMessages;
+                        this.Mtbm = this.totalTimeInMs / (this.NumberOfMessages - 1);
                         // Comparing the first 16 characters of the "u" format detects a change of
                         // UTC minute.
                         if (now.ToString("u").Substring(0, 16) != previousMessageReceivedOn.Value.ToString("u").Substring(0, 16))
