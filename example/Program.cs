@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Data.SqlClient;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -98,6 +99,14 @@ namespace Push.Example
                     {
                         controller.LogoffPunter();
                         stopped.Wait(5000);
+                    }
+                    if (!string.IsNullOrEmpty(connectionString))
+                    {
+                        var db = new DbUtil(connectionString);
+                        var rows = db.GetFromDb("SELECT MetricType, COUNT(*), SUM(MessageCount) FROM dbo.PriceChangeMetrics WHERE TaskId = @taskId GROUP BY MetricType",
+                            r => new List<object> { r.GetValue(0), r.GetValue(1), r.GetValue(2) }, new[] { new SqlParameter("@taskId", signOn) });
+                        rows.ForEach(r => Console.WriteLine("dbo.PriceChangeMetrics: {0} rows of {1}, {2} messages", r[1], r[0], r[2]));
+                        Console.WriteLine("dbo.Pings: {0} rows", db.GetFromDb<int>("SELECT COUNT(*) FROM dbo.Pings"));
                     }
                 }
 
