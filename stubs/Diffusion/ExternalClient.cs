@@ -75,7 +75,7 @@ namespace PushTechnology.DiffusionExternalClient
                     candidate = new TcpClient();
                     candidate.Connect(server.Url.Host, server.Url.Port);
                 }
-                catch (SocketException e)
+                catch (SocketException)
                 {
                     candidate.Dispose();
                     Notify(l => l.ServerConnectionAttemptFailed(this, new ServerClosedEventArgs(new ConnectionState(true, false))));

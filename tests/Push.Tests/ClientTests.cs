@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using Xunit;
 using Commands = Push.Client.Messaging.ClientMessages;
 using Replies = Push.Client.Messaging.ServerMessages.CommandMessages;
-using Topics = Push.Client.Messaging.ServerMessages.TopicMessages;
 
 namespace Push.Tests
 {

@@ -6,11 +6,9 @@ using System.Threading;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
-using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using Push.Director;
 using Xunit;
-using Topics = Push.Client.Messaging.ServerMessages.TopicMessages;
 
 namespace Push.Tests
 {

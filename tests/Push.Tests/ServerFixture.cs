@@ -46,8 +46,6 @@ namespace Push.Tests
             }
         }
 
-        public MessageCallBack CallBack { get { return messages.Add; } }
-
         public T Next<T>(int timeoutMs = 5000) where T : MessageBase
         {
             MessageBase message;
