@@ -23,6 +23,7 @@ namespace PushServer
         private const int IncorrectVersionNumber = 308;
         private const int UsernameDoesNotExist = 518;
         private const int PunterNotAuthenticated = 612;
+        private const int ConnectionInInvalidState = 672;
 
         private enum Kind { Prices, MarketInformation, EventHierarchy, MatchedAmounts }
 
@@ -49,6 +50,7 @@ namespace PushServer
         private string currency = "GBP";
         private string language = "--";
         private int priceFormat = 1;
+        private bool sessionOpen;
 
         public ClientSession(PushServer server, Settings settings, TcpClient tcp, string brokerId, string clientId)
         {
@@ -143,11 +145,14 @@ namespace PushServer
                         priceFormat = int.Parse(Field(fields, "3") ?? "1");
                         Add(extra, "2", settings.MaximumMessageSize.ToString());
                     }
+                    sessionOpen = returnCode == Success;
                     break;
                 case "2":
                     returnCode = Logon(fields, extra);
+                    sessionOpen = returnCode == Success;
                     break;
                 case "3":
+                    sessionOpen = false;
                     currency = "GBP";
                     language = "--";
                     priceFormat = 1;
@@ -235,13 +240,17 @@ namespace PushServer
         }
 
         /// <summary>
-        /// Targets the classifier's event (its markets, or for the hierarchy the events themselves)
-        /// or else the listed market ids; the topics go out after the reply.
+        /// Needs an open session. Targets the classifier's event (its markets, or for the hierarchy
+        /// the events themselves) or else the listed market ids; the topics go out after the reply.
         /// </summary>
         private int Subscribe(Kind kind, Dictionary<string, string> fields, string classifierOrdinal, string directOnlyOrdinal,
             string marketIdsOrdinal, string fetchOnlyOrdinal, List<KeyValuePair<string, string>> extra, out Action after)
         {
             after = null;
+            if (!sessionOpen)
+            {
+                return ConnectionInInvalidState;
+            }
             var subscription = new Subscription { Kind = kind, FetchOnly = Field(fields, fetchOnlyOrdinal) == "T" };
             var classifier = Field(fields, classifierOrdinal);
             var directOnly = Field(fields, directOnlyOrdinal) == "T";

@@ -145,8 +145,10 @@ namespace Push.Tests
         }
 
         [Fact]
-        public void UnknownMarketsAndClassifiersAreReported()
+        public void SubscriptionsWithoutASessionOrForUnknownItemsAreReported()
         {
+            Assert.Equal(ReturnCode.ConnectionInInvalidState, Send<Replies.SubscribeDetailedMarketPrices>(new Commands.SubscribeDetailedMarketPrices { BrokerId = Broker, MarketIds = new long[] { 5001 } }).ReturnCode);
+            Send<Replies.SetAnonymousSessionContext>(new Commands.SetAnonymousSessionContext { BrokerId = Broker, AAPIVersion = ServerFixture.Version });
             var prices = Send<Replies.SubscribeDetailedMarketPrices>(new Commands.SubscribeDetailedMarketPrices { BrokerId = Broker, MarketIds = new long[] { 5001, 42, 43 }, FetchOnly = true });
             Assert.Equal(ReturnCode.Success, prices.ReturnCode);
             Assert.Equal(new long[] { 42, 43 }, prices.InactiveMarkets);

@@ -6,6 +6,7 @@ using System.Threading;
 using log4net;
 using log4net.Appender;
 using log4net.Config;
+using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using Push.Director;
 using Xunit;
@@ -193,6 +194,22 @@ namespace Push.Tests
                 Assert.True(Wait.Until(() => unsubscribed == 1));
                 Assert.Null(director.MarketInfo.SubscriptionId);
                 Assert.Null(director.Prices.SubscriptionId);
+            }
+        }
+
+        [Fact]
+        public void RefusedMarketInfoSubscriptionRaisesTheErrorEvent()
+        {
+            using (var director = new Director(server.Port))
+            {
+                MarketInfoErrorEventArgs error = null;
+                director.GenericMarketInfo.MarketInfoError += (s, e) => error = e;
+                Assert.True(director.Controller.Connect(3000));
+                director.Controller.CreateMarketInfoSubscription(new long[] { 5001 });
+                Assert.True(Wait.Until(() => error != null));
+                Assert.Equal("SubscribeMarketInformation", error.Action);
+                Assert.Equal(ReturnCode.ConnectionInInvalidState, error.ReturnCode);
+                Assert.Null(director.MarketInfo.SubscriptionId);
             }
         }
 

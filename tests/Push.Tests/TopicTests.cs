@@ -33,6 +33,8 @@ namespace Push.Tests
             manager = new ClientMessageManager(connection.Client);
             inbox.Listen(manager, Enum.GetValues(typeof(MessageType)).Cast<MessageType>().ToArray());
             connection.Connect(new ConnectionDetails { BrokerId = Broker, Uri = server.Uri }, 3000);
+            manager.SendMessage(new Commands.SetAnonymousSessionContext { BrokerId = Broker, AAPIVersion = ServerFixture.Version, Currency = "GBP", Language = "en", OddsFormat = PriceFormat.Decimal });
+            inbox.Next<Replies.SetAnonymousSessionContext>();
         }
 
         public void Dispose()
