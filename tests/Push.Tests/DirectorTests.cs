@@ -10,6 +10,7 @@ using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using Push.Director;
 using Xunit;
+using Replies = Push.Client.Messaging.ServerMessages.CommandMessages;
 
 namespace Push.Tests
 {
@@ -88,12 +89,17 @@ namespace Push.Tests
         }
 
         [Fact]
-        public void ControllerConnectsAndDisconnectsWithOnDisconnect()
+        public void ControllerConnectsPingsAndDisconnectsWithOnDisconnect()
         {
             using (var director = new Director(server.Port))
             {
                 Assert.True(director.Controller.Connect(3000));
                 Assert.StartsWith("C", director.Controller.ClientId);
+                Replies.Ping reply = null;
+                director.Controller.RegisterMessageHandlers(MessageType.Ping, m => reply = (Replies.Ping)m);
+                director.Controller.PingServer(DateTime.UtcNow, 5);
+                Assert.True(Wait.Until(() => reply != null));
+                Assert.Equal(ReturnCode.Success, reply.ReturnCode);
                 Assert.False(director.Controller.Disconnect());
                 Assert.Equal(1, director.Disconnects);
             }
