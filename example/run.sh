@@ -8,6 +8,7 @@ port=9100
 dotnet build Push.slnx -v q -nologo
 dotnet stubs/PushServer/bin/Debug/net10.0/PushServer.dll "$port" > push-server.log 2>&1 &
 server=$!
+rm -f metrics.db
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll 14330 metrics.db 002_PushDirector/schema.sql > sql-server.log 2>&1 &
 sql=$!
 trap 'kill $server $sql 2>/dev/null || true' EXIT
