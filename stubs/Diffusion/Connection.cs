@@ -11,7 +11,6 @@ namespace PushTechnology.DiffusionCore
     public sealed class Credentials
     {
         public string UserName { get; set; }
-        public string Password { get; set; }
 
         public override string ToString()
         {

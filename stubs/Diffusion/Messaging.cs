@@ -102,11 +102,6 @@ namespace PushTechnology.DiffusionCore.Messaging.Topic
             records.AddRange(values);
         }
 
-        public IList<Record> Records
-        {
-            get { return records.AsReadOnly(); }
-        }
-
         public Record NextRecord()
         {
             if (!HasRemaining)
