@@ -113,6 +113,7 @@ namespace Push.Tests
             Assert.Equal(PriceFormat.Fractional, logon.PriceFormat);
             Assert.Equal(PurseIntegrationMode.SinglePurse, logon.PurseIntegrationMode);
             Assert.False(string.IsNullOrEmpty(logon.SessionToken));
+            Assert.DoesNotContain(logon.SessionToken, logon.ToString());
 
             var set = Send<Replies.SetRefreshPeriod>(new Commands.SetRefreshPeriod { BrokerId = Broker, RefreshPeriodMS = 750 });
             Assert.Equal(750, set.RefreshPeriodMS);

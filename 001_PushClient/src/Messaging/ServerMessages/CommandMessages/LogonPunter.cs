@@ -71,13 +71,12 @@ namespace Push.Client.Messaging.ServerMessages.CommandMessages
         protected override string MessageDetail()
         {
             StringBuilder sb = new StringBuilder();
-            // This output includes the session token in plain text, so anything that logs it will
-            // record the token.
+            // The session token is masked so it never reaches the log text.
             sb.AppendFormatLine("DebitSportsbookStake: {0} | DebitExchangeStake: {1} | ", DebitSportsbookStake, DebitExchangeStake);
             sb.AppendFormatLine("CanPlaceForSideOrders: {0} | CanPlaceAgainstSideOrders: {1} | Currency: {2} | Language: {3} | ", CanPlaceForSideOrders, CanPlaceAgainstSideOrders, Currency, Language);
             sb.AppendFormatLine("PriceFormat: {0} | PurseIntegrationMode: {1} | IsRetailPunter: {2} | MaximumMessageSize: {3} | ", this.PriceFormat, this.PurseIntegrationMode, IsRetailPunter, MaximumMessageSize);
             sb.AppendFormatLine("Restricted to Fill Kill: {0} | Market By Volume: {1} | ", RestrictedToFillKillOrders, MarketByVolumeAmount);
-            sb.AppendFormatLine("Session Token: {0}", SessionToken);
+            sb.AppendFormatLine("Session Token: {0}", SessionToken == null ? "Not Set" : "********");
             return sb.ToString();
         }
 
