@@ -152,6 +152,11 @@ namespace Push.Client
 
         private void popAncestor()
         {
+            // The deepest level is left; if it was still waiting to be handed out, it no longer is.
+            if (pushedCount > 0)
+            {
+                pushedCount--;
+            }
             level--;
             markers.Pop();
             markersAsFieldName = getMarkerAsFieldName();

@@ -7,7 +7,9 @@ using System.Linq;
 using Push.Client;
 using Push.Client.MessageResolverConfig;
 using Push.Client.Messaging.ServerMessages;
+using Record = PushTechnology.DiffusionCore.Messaging.Record;
 using PushTechnology.DiffusionCore.Messaging.Enums;
+using PushTechnology.DiffusionCore.Messaging.Topic;
 using Xunit;
 using Commands = Push.Client.Messaging.ClientMessages;
 using Replies = Push.Client.Messaging.ServerMessages.CommandMessages;
@@ -102,6 +104,21 @@ namespace Push.Tests
             Assert.Equal("La Liga", all.OfType<Topics.Language4>().Single(l => l.EventId == 120).Name);
             var children = Subscribe(new Commands.SubscribeEventHierarchy { EventClassifierId = 100, WantDirectDescendentsOnly = true, FetchOnly = true }, 13);
             Assert.Equal(new long[] { 100, 110, 120 }, children.OfType<Topics.Event1>().Select(e => e.EventId));
+        }
+
+        [Fact]
+        public void ParserReadsOnAfterLeavingLevelsThatWereNotHandedOut()
+        {
+            var message = new TopicMessage(Broker + "/E/E_100", false);
+            message.PutRecords(new Record("1V1-2V1-3", "nested"), new Record("4", "flat"));
+            var parser = new CALLETIXTopicMessageParser(message);
+            Assert.True(parser.readNextRecord());
+            Assert.Equal(1, parser.moveNextOrdinal().FieldOrdinal);
+            Assert.False(parser.readNextRecord());
+            Assert.False(parser.readNextRecord());
+            Assert.True(parser.readNextRecord());
+            Assert.Equal(4, parser.moveNextOrdinal().FieldOrdinal);
+            Assert.Equal("flat", parser.getFieldValue());
         }
 
         [Fact]
