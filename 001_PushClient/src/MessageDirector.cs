@@ -88,12 +88,15 @@ namespace Push.Client
 
         public void RegisterCallBack(MessageType messageType, MessageCallBack callback)
         {
-            if (!callBacks.ContainsKey(messageType))
+            lock (callBacks)
             {
-                callBacks.Add(messageType, new List<MessageCallBack>());
-            }
+                if (!callBacks.ContainsKey(messageType))
+                {
+                    callBacks.Add(messageType, new List<MessageCallBack>());
+                }
 
-            callBacks[messageType].Add(callback);
+                callBacks[messageType].Add(callback);
+            }
         }
 
         /// <summary>
@@ -102,9 +105,12 @@ namespace Push.Client
         /// </summary>
         public void DeregisterCallBack(MessageType messageType)
         {
-            if (callBacks.ContainsKey(messageType))
+            lock (callBacks)
             {
-                callBacks.Remove(messageType);
+                if (callBacks.ContainsKey(messageType))
+                {
+                    callBacks.Remove(messageType);
+                }
             }
         }
 
@@ -249,12 +255,22 @@ namespace Push.Client
                     {
                         // Resolving is skipped when no one listens. The match from the loop
                         // supplies the capture groups, such as ids and currency, to the resolver.
-                        if (callBacks.ContainsKey(messageType) && callBacks[messageType].Count > 0)
+                        // The callbacks are copied under the lock, so one registered or
+                        // deregistered meanwhile, on any thread, counts from the next message.
+                        List<MessageCallBack> processors = null;
+                        lock (callBacks)
+                        {
+                            if (callBacks.ContainsKey(messageType) && callBacks[messageType].Count > 0)
+                            {
+                                processors = new List<MessageCallBack>(callBacks[messageType]);
+                            }
+                        }
+                        if (processors != null)
                         {
                             var resolvedMessage = resolver.Resolve(client, message, match);
                             // Callbacks run in registration order on this thread. An exception in
                             // one stops the rest and is logged as a resolve failure.
-                            callBacks[messageType].ForEach(processor => processor(resolvedMessage));
+                            processors.ForEach(processor => processor(resolvedMessage));
                         }
                     }
                     catch (Exception ex)
@@ -287,7 +303,10 @@ namespace Push.Client
         public void Dispose()
         {
             messageCenter.Dispose();
-            callBacks.Clear();
+            lock (callBacks)
+            {
+                callBacks.Clear();
+            }
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using PushTechnology.DiffusionCore.Messaging.Topic;
@@ -132,6 +133,21 @@ namespace Push.Tests
             Assert.Equal(new long[] { 999999 }, unsubscribe.InactiveSubscriptions);
 
             Assert.Equal(ReturnCode.Success, Send<Replies.LogoffPunter>(new Commands.LogoffPunter { BrokerId = Broker }).ReturnCode);
+        }
+
+        [Fact]
+        public void CallbackRegisteredWhileAReplyIsHandedOutLeavesTheOthersToRun()
+        {
+            manager.RegisterCallBack(MessageType.Ping, m =>
+            {
+                var other = new Thread(() => manager.RegisterCallBack(MessageType.Ping, n => { }));
+                other.Start();
+                other.Join(5000);
+            });
+            var later = new Inbox();
+            later.Listen(manager, MessageType.Ping);
+            manager.SendMessage(new Commands.Ping { BrokerId = Broker });
+            Assert.Equal(ReturnCode.Success, later.Next<Replies.Ping>().ReturnCode);
         }
 
         [Fact]
