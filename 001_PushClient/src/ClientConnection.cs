@@ -155,6 +155,8 @@ namespace Push.Client
                 client.ConnectionSequenceExhausted += _client_ConnectionSequenceExhausted;
                 client.ConnectionServiceStopped += _client_ConnectionServiceStopped;
                 client.IsAutoAcknowledging = details.AutoAck;
+                // Clears a signal left by an earlier connect that finished after its wait ended.
+                waitForConnect.Reset();
                 client.Connect();
             }
             else

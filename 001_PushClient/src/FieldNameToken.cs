@@ -42,7 +42,10 @@ namespace Push.Client
             {
                 for (var i = 0; i < fieldNameElements.Length - 1; i++)
                 {
-                    fieldNameToken.add(FieldNameTokenItem.parseRepeatingGroup(fieldNameElements[i]));
+                    // A part that is not "ordinalViteration" fails the parse rather than leaving a
+                    // null item behind.
+                    fieldNameToken.add(FieldNameTokenItem.parseRepeatingGroup(fieldNameElements[i])
+                        ?? throw new FormatException("Not a repeating group: " + fieldNameElements[i]));
                 }
             }
             // int.Parse throws FormatException on a non-numeric last part and

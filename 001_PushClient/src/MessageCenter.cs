@@ -118,9 +118,10 @@ namespace Push.Client
         /// </summary>
         public void Dispose()
         {
+            // The global topic listener added in the constructor is removed first, so no message
+            // reaches the cleared handler.
+            client.RemoveTopicListener(this);
             messageHandler = null;
-            // The global topic listener added in the constructor is not removed here, and a null
-            // handler would throw inside HandleTopicMessage, which is then caught and logged.
             sentMessageEventDelegates.ForEach(d => sentMessageEvent -= d);
             sentMessageEventDelegates.Clear();
             sentMessageEvent = null;

@@ -109,18 +109,16 @@ namespace Push.Client.Messaging.ServerMessages.TopicMessages
 
             sb.AppendFormat("DisplayOrder: {0} | ", HasProperty("DisplayOrder", DisplayOrder));
 
-            // The items are run through AppendFormat as format strings, so a '{' or '}' in an
-            // item's text would throw FormatException.
             if (!MarketScoreInformation.IsNullOrEmpty())
             {
                 marketScoreInformation.ForEach(
-                    d => sb.AppendFormat(d.ToString()));
+                    d => sb.Append(d.ToString()));
             }
 
             if (!eventTimesOfsignificance.IsNullOrEmpty())
             {
                 eventTimesOfsignificance.ForEach(
-                    d => sb.AppendFormat(d.ToString()));
+                    d => sb.Append(d.ToString()));
             }
 
             return sb.ToString();

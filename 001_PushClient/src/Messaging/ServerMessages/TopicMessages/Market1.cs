@@ -98,7 +98,7 @@ namespace Push.Client.Messaging.ServerMessages.TopicMessages
             {
                 // Items are appended back to back with no separator; each item's text carries its
                 // own leading and trailing bars.
-                MarketScoreInformation.ForEach((d => sb.AppendFormat(d.ToString())));
+                MarketScoreInformation.ForEach((d => sb.Append(d.ToString())));
             }
 
             return sb.ToString();
