@@ -192,8 +192,7 @@ namespace Push.Client
             {
                 // True only when both the local flag, set by the listener callbacks, and the
                 // client itself agree; also false once Dispose has cleared client.
-                var r = isConnected && client != null && client.IsConnected;
-                return r;
+                return isConnected && client != null && client.IsConnected;
             }
         }
 

@@ -334,11 +334,9 @@ namespace Push.Client
             // Topics containing "/D" are treated as command responses and also show the
             // correlation id and return code. This reads RawMessage without a null check, so it is
             // only valid after ResolveBase.
-            var s = (RawMessage.TopicName.Contains("/D")
+            return (RawMessage.TopicName.Contains("/D")
                 ? string.Format("Topic: {0} | Correlation Id: {1} | ReturnCode: {2} | ", RawMessage.TopicName, CorrelationId, ReturnCode)
                 : string.Format("Topic: {0} | ", RawMessage.TopicName)) + " | " + MessageDetail();
-
-            return s;
         }
     }
 }

@@ -82,30 +82,22 @@ namespace Push.Client
 		{
 			ITopicStatusManager manager = null;
 
-			var l3 = Language3(topicName);
-			manager = l3;
-			if (l3 != null) return manager;
-			var l5 = Language5(topicName);
-			manager = l5;
-			if (l5 != null) return manager;
-			var l6 = Language6(topicName);
-			manager = l6;
-			if (l6 != null) return manager;
-			var l7 = Language7(topicName);
-			manager = l7;
-			if (l7 != null) return manager;
-			var m1 = Market1(topicName);
-			manager = m1;
-			if (m1 != null) return manager;
-			var mei = MExchangeInfo(topicName);
-			manager = mei;
-			if (mei != null) return manager;
-			var s1 = Selection1(topicName);
-			manager = s1;
-			if (s1 != null) return manager;
-			var sei = SExchangeInfo(topicName);
-			manager = sei;
-			if (sei != null) return manager;
+			manager = Language3(topicName);
+			if (manager != null) return manager;
+			manager = Language5(topicName);
+			if (manager != null) return manager;
+			manager = Language6(topicName);
+			if (manager != null) return manager;
+			manager = Language7(topicName);
+			if (manager != null) return manager;
+			manager = Market1(topicName);
+			if (manager != null) return manager;
+			manager = MExchangeInfo(topicName);
+			if (manager != null) return manager;
+			manager = Selection1(topicName);
+			if (manager != null) return manager;
+			manager = SExchangeInfo(topicName);
+			if (manager != null) return manager;
 
 			return manager;
 		}

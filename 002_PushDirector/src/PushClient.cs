@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using log4net;
-using PushTechnology.DiffusionCore.Messaging.Enums;
 using Push.Client;
 using Push.Client.Messaging.ServerMessages;
 using ServiceUtilities;
@@ -25,7 +24,7 @@ namespace Push.Director
             ondiscconect = onDisconnect;
             // Only the connection-state callback is supplied; the other two handlers are passed as
             // null.
-            pushConnection = new ClientConnection(connectionChange, null, (Action<string, TopicStatus>)null);
+            pushConnection = new ClientConnection(connectionChange, null, null);
             pushMessageInterface = new PushMessageInterface(pushConnection.Client);
 
         }

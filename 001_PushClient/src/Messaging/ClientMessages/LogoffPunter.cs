@@ -19,8 +19,7 @@ namespace Push.Client.Messaging.ClientMessages
         {
             try
             {
-                var message = InitialiseMessage();
-                return message;
+                return InitialiseMessage();
             }
             catch (Exception ex)
             {

@@ -117,7 +117,7 @@ namespace Push.Client.Messaging.ClientMessages
             sb.AppendFormat("MarketTypesToExclude: {0} | MarketTypesToInclude: {1} | WantDirectDescendentsOnly: {2} | ", MarketTypesToExcludeStr != null ? MarketTypesToExcludeStr : "None", MarketTypesToIncludeStr != null ? MarketTypesToIncludeStr : "None", WantDirectDescendentsOnly);
             sb.AppendFormat("MarketIds: {0} |", MarketIdsStr != null ? MarketIdsStr : "None");
             // The volume is formatted with two decimal places for display only.
-            sb.AppendFormat("NumberBackPrices: {0} | NumberLayPrices: {1} | FilterByVolume: {2} | ", this.NumberBackPrices, this.NumberLayPrices, this.FilterByVolume.ToString("N" + 2));
+            sb.AppendFormat("NumberBackPrices: {0} | NumberLayPrices: {1} | FilterByVolume: {2} | ", this.NumberBackPrices, this.NumberLayPrices, this.FilterByVolume.ToString("N2"));
             sb.AppendFormat("Fetch Only: {0}", this.FetchOnly);
 
             return sb.ToString();
