@@ -9,7 +9,7 @@ namespace Push.Client
     /// <typeparam name="T"></typeparam>
     public abstract class MessageBase<T> : MessageBase where T : MessageBase
     {
-        private static readonly string NIM = "<NO VALUE>";
+        private static readonly string NotInMessage = "<NO VALUE>";
 
         /// <summary>
         /// Parses the message.
@@ -27,7 +27,7 @@ namespace Push.Client
         {
             // Returns "<NO VALUE>" for a field that was never set and "NULL" for a field set to
             // null, so ToString can tell the two apart.
-            return SetInMessage.Contains(propname) ? (propValue != null ? propValue.ToString() : "NULL") : NIM;
+            return SetInMessage.Contains(propname) ? (propValue != null ? propValue.ToString() : "NULL") : NotInMessage;
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ using ServiceUtilities;
 namespace Push.Director
 {
     /// <summary>
-    /// Interface that hides away the Push Connection object and the PushMessageInterace.
+    /// Interface that hides away the Push Connection object and the PushMessageInterface.
     /// Just handles low level communications with push server
     /// </summary>
     internal sealed class PushClient : IDisposable
@@ -16,12 +16,12 @@ namespace Push.Director
         private readonly ClientConnection pushConnection;
         private readonly PushMessageInterface pushMessageInterface;
         private readonly object messageSendLock = new object();
-        private readonly Action ondiscconect;
+        private readonly Action onDisconnect;
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         public PushClient(Action onDisconnect)
         {
-            ondiscconect = onDisconnect;
+            this.onDisconnect = onDisconnect;
             // Only the connection-state callback is supplied; the other two handlers are passed as
             // null.
             pushConnection = new ClientConnection(connectionChange, null, null);
@@ -37,7 +37,7 @@ namespace Push.Director
             // asked for, because clientTriggered is ignored.
             if (!alive)
             {
-                ondiscconect();
+                onDisconnect();
             }
         } 
 

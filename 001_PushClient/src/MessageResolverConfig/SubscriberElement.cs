@@ -36,8 +36,8 @@ namespace Push.Client.MessageResolverConfig
         /// </summary>
         protected override object GetElementKey(ConfigurationElement element)
         {
-            var intSubElement = element as SubscriberElement;
-            return string.Format("{0}{1}", intSubElement.Type, intSubElement.Assembly);
+            var subscriberElement = element as SubscriberElement;
+            return string.Format("{0}{1}", subscriberElement.Type, subscriberElement.Assembly);
         }
     }
 }
